@@ -1,0 +1,172 @@
+using PPlus;
+using PPlus.Controls;
+using System.Globalization;
+
+namespace Gideon
+{
+    internal class Program
+    {
+        public static bool Silent = false;
+
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            Console.OutputEncoding = System.Text.Encoding.UTF8;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+
+            PromptPlus.Config.DefaultCulture = new CultureInfo("en-us");
+            using (PromptPlus.EscapeColorTokens())
+            {
+                string[] normalTypes = new[] { "solo", "common", "layout", "map" };
+
+                string info_path = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "\\..\\..");
+                string exe_path = AppDomain.CurrentDomain.BaseDirectory + "\\Gideon.ini";
+
+                if (Directory.Exists(info_path) && File.Exists(exe_path))
+                {
+                    var argList = args.ToList();
+                    var exe_list = File.ReadAllLines(exe_path);
+
+                    string longFormat = null;
+                    string proposedLongFormat = null;
+                    if (args.Contains("--silent"))
+                    {
+                        Silent = true;
+                    }
+
+                    if (args.Contains("--project"))
+                    {
+                        longFormat = argList[argList.IndexOf("--project") + 1];
+                    }
+
+                    if (args.Contains("--user"))
+                    {
+                        if (string.IsNullOrWhiteSpace(longFormat) || !longFormat.All(char.IsAscii) || !Directory.Exists(info_path + "\\menu\\deploy\\projects\\" + longFormat))
+                        {
+                            UserInput.PrintLogo();
+                            UserInput.Print("Gideon was not supplied with a correct project name to start as a deployed instance." +
+                                "\r\nIf you are a user who used a shortcut as advised by a modder, please report it to them so they may report it to toolmaker." +
+                                "\r\nIf you are a modder, you likely entered the wrong arguments for Gideon. Please consult the README.", true);
+                            Thread.Sleep(1000);
+                            return;
+                        }
+
+                        proposedLongFormat = longFormat;
+                        var secondProject_path = info_path + "\\menu\\deploy\\projects\\" + longFormat;
+                        if (!File.Exists(secondProject_path + "\\project.ini"))
+                        {
+                            UserInput.PrintLogo();
+                            UserInput.Print("Gideon could not find the project settings for the supplied project name." +
+                                "\r\nIf you are a user who used a shortcut as advised by a modder, please report it to the mod creator.", true);
+                            Thread.Sleep(1000);
+                            return;
+                        }
+
+                        var projectInfo = File.ReadAllLines(secondProject_path + "\\project.ini");
+
+                        if (!normalTypes.Contains(projectInfo[0]))
+                        {
+                            proposedLongFormat = projectInfo[0];
+                            projectInfo = projectInfo.Skip(1).ToArray();
+                        }
+
+                        UserInput.PrintLogo(proposedLongFormat, "Now setting up...");
+                        UserInput.UserMode(info_path, longFormat, proposedLongFormat, projectInfo);
+                        Thread.Sleep(2000);
+                        return;
+                    }
+
+                    if (string.IsNullOrWhiteSpace(longFormat))
+                    {
+                        UserInput.PrintLogo("Now updating...");
+                        UserInput.Print("If you are not the developer of this mod, you should not be running this program directly." +
+                            "\r\nRun the shortcut in the base folder of the mod to create your texture files." +
+                            "\r\n" +
+                            "\r\nIf you are a user on Linux, run: menu\\deploy\\Gideon.exe --user --project \"PROJECT NAME HERE\"" +
+                            "\r\nwhere \"PROJECT NAME HERE\" is the name of the folder in menu\\deploy\\projects.\r\n");
+                        Thread.Sleep(2000);
+
+                        UserInput.Print("You have launched Gideon without providing a project name." +
+                            "\r\nPlease enter a valid name for a currently installed project to update it.\r\n");
+                        while (string.IsNullOrWhiteSpace(longFormat))
+                        {
+                            var projectName = PromptPlus.Input("Project name").Run().Value;
+                            if (!string.IsNullOrWhiteSpace(projectName) && projectName.All(char.IsAscii) && Directory.Exists(info_path + "\\menu\\deploy\\projects\\" + projectName))
+                            {
+                                longFormat = projectName;
+                                break;
+                            }
+
+                            UserInput.Print("Please provide a plain, existing ASCII name (no special characters).");
+                        }
+                    }
+                    else
+                    {
+                        UserInput.PrintLogo(longFormat, "Now updating...");
+                        UserInput.Print("If you are not the developer of this mod, you should not be running this program directly." +
+                            "\r\nRun the shortcut in the base folder of the mod to create your texture files." +
+                            "\r\n" +
+                            "\r\nIf you are a user on Linux, run: menu\\deploy\\Gideon.exe --user --project " + longFormat + "\r\n");
+                        Thread.Sleep(2000);
+                    }
+
+                    proposedLongFormat = longFormat;
+                    var project_path = info_path + "\\menu\\deploy\\projects\\" + longFormat;
+                    if (!File.Exists(project_path + "\\project.ini"))
+                    {
+                        UserInput.PrintLogo();
+                        UserInput.Print("Gideon could not find the project settings for the supplied project name." +
+                        "\r\nYou may have entered the wrong arguments, or there is a technical issue. Please consult the README or open an issue.", true);
+                        Thread.Sleep(1000);
+                        return;
+                    }
+
+                    var aProjectInfo = File.ReadAllLines(project_path + "\\project.ini");
+                    if (!normalTypes.Contains(aProjectInfo[0]))
+                    {
+                        proposedLongFormat = aProjectInfo[0];
+                        aProjectInfo = aProjectInfo.Skip(1).ToArray();
+                    }
+
+                    bool solo_s = aProjectInfo.Contains("solo");
+                    string solo_lbl = null;
+                    if (solo_s && args.Contains("--solo"))
+                    {
+                        solo_lbl = argList[argList.IndexOf("--solo") + 1];
+                    }
+
+                    bool common_s = aProjectInfo.Contains("common");
+                    string common_lbl = null;
+                    if (common_s && args.Contains("--common"))
+                    {
+                        common_lbl = argList[argList.IndexOf("--common") + 1];
+                    }
+
+                    bool layout_s = aProjectInfo.Contains("layout");
+                    string layout_lbl = null;
+                    if (layout_s && args.Contains("--layout"))
+                    {
+                        layout_lbl = argList[argList.IndexOf("--layout") + 1];
+                    }
+
+                    bool map_s = aProjectInfo.Contains("map");
+                    string map_lbl = null;
+                    if (map_s && args.Contains("--map"))
+                    {
+                        map_lbl = argList[argList.IndexOf("--map") + 1];
+                    }
+
+                    Deployment.UpdateDeployment(info_path, longFormat, proposedLongFormat, solo_s, common_s, layout_s, map_s, solo_lbl, common_lbl, layout_lbl, map_lbl);
+                    UserInput.Print("\r\nFinished project file update.\r\n", true);
+                    Thread.Sleep(1000);
+                }
+                else
+                {
+                    UserInput.PrintLogo();
+                    UserInput.EmbedInMod();
+                    Thread.Sleep(1000);
+                }
+            }
+        }
+    }
+}
