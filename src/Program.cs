@@ -19,8 +19,8 @@ namespace Gideon
             {
                 string[] normalTypes = new[] { "solo", "common", "layout", "map" };
 
-                string info_path = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "\\..\\..");
-                string exe_path = AppDomain.CurrentDomain.BaseDirectory + "\\Gideon.ini";
+                string info_path = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../..");
+                string exe_path = AppDomain.CurrentDomain.BaseDirectory + "/Gideon.ini";
 
                 if (Directory.Exists(info_path) && File.Exists(exe_path))
                 {
@@ -41,7 +41,7 @@ namespace Gideon
 
                     if (args.Contains("--user"))
                     {
-                        if (string.IsNullOrWhiteSpace(longFormat) || !longFormat.All(char.IsAscii) || !Directory.Exists(info_path + "\\menu\\deploy\\projects\\" + longFormat))
+                        if (string.IsNullOrWhiteSpace(longFormat) || !longFormat.All(char.IsAscii) || !Directory.Exists(info_path + "/menu/deploy/projects/" + longFormat))
                         {
                             UserInput.PrintLogo();
                             UserInput.Print("Gideon was not supplied with a correct project name to start as a deployed instance." +
@@ -52,8 +52,8 @@ namespace Gideon
                         }
 
                         proposedLongFormat = longFormat;
-                        var secondProject_path = info_path + "\\menu\\deploy\\projects\\" + longFormat;
-                        if (!File.Exists(secondProject_path + "\\project.ini"))
+                        var secondProject_path = info_path + "/menu/deploy/projects/" + longFormat;
+                        if (!File.Exists(secondProject_path + "/project.ini"))
                         {
                             UserInput.PrintLogo();
                             UserInput.Print("Gideon could not find the project settings for the supplied project name." +
@@ -62,7 +62,7 @@ namespace Gideon
                             return;
                         }
 
-                        var projectInfo = File.ReadAllLines(secondProject_path + "\\project.ini");
+                        var projectInfo = File.ReadAllLines(secondProject_path + "/project.ini");
 
                         if (!normalTypes.Contains(projectInfo[0]))
                         {
@@ -91,7 +91,7 @@ namespace Gideon
                         while (string.IsNullOrWhiteSpace(longFormat))
                         {
                             var projectName = PromptPlus.Input("Project name").Run().Value;
-                            if (!string.IsNullOrWhiteSpace(projectName) && projectName.All(char.IsAscii) && Directory.Exists(info_path + "\\menu\\deploy\\projects\\" + projectName))
+                            if (!string.IsNullOrWhiteSpace(projectName) && projectName.All(char.IsAscii) && Directory.Exists(info_path + "/menu/deploy/projects/" + projectName))
                             {
                                 longFormat = projectName;
                                 break;
@@ -111,8 +111,8 @@ namespace Gideon
                     }
 
                     proposedLongFormat = longFormat;
-                    var project_path = info_path + "\\menu\\deploy\\projects\\" + longFormat;
-                    if (!File.Exists(project_path + "\\project.ini"))
+                    var project_path = info_path + "/menu/deploy/projects/" + longFormat;
+                    if (!File.Exists(project_path + "/project.ini"))
                     {
                         UserInput.PrintLogo();
                         UserInput.Print("Gideon could not find the project settings for the supplied project name." +
@@ -121,7 +121,7 @@ namespace Gideon
                         return;
                     }
 
-                    var aProjectInfo = File.ReadAllLines(project_path + "\\project.ini");
+                    var aProjectInfo = File.ReadAllLines(project_path + "/project.ini");
                     if (!normalTypes.Contains(aProjectInfo[0]))
                     {
                         proposedLongFormat = aProjectInfo[0];

@@ -51,7 +51,7 @@ public static class TexturePacker
             var ddsFile = File.ReadAllBytes(filePath);
             var texture = new TPF.Texture(filenameWithoutExt, 102, 0, ddsFile);
             newTPF.Textures.Add(texture);
-            var tpfPath = $@"{targetPath}\{filenameWithoutExt}.tpf.dcx";
+            var tpfPath = $@"{targetPath}/{filenameWithoutExt}.tpf.dcx";
             if (File.Exists(tpfPath))
             {
                 File.Delete(tpfPath);
@@ -65,7 +65,7 @@ public static class TexturePacker
 
         if (duplicateTextures.Count > 0)
         {
-            File.WriteAllLines($"{targetPath}\\mappings.ini", duplicateTextures.Select(x => $"{x.Key}|{x.Value}"));
+            File.WriteAllLines($"{targetPath}/mappings.ini", duplicateTextures.Select(x => $"{x.Key}|{x.Value}"));
         }
 
         return new Message { Text = $"Packed {ddsFiles.Length} textures for deployment." };
@@ -85,7 +85,7 @@ public static class TexturePacker
         foreach (var filePath in layoutFiles)
         {
             var layoutFileName = Path.GetFileName(filePath);
-            File.Copy(filePath, $"{targetPath}\\{layoutFileName}", true);
+            File.Copy(filePath, $"{targetPath}/{layoutFileName}", true);
         }
 
         return new Message { Text = $"Packed {layoutFiles.Length} layouts for deployment." };
@@ -93,9 +93,9 @@ public static class TexturePacker
 
     public static Message PackSolo(string modPath, string projectName)
     {
-        var bhdPath = $@"{modPath}\menu\hi\00_Solo.tpfbhd";
-        var bdtPath = $@"{modPath}\menu\hi\00_Solo.tpfbdt";
-        var texPath = $@"{modPath}\menu\deploy\projects\{projectName}\solo";
+        var bhdPath = $@"{modPath}/menu/hi/00_Solo.tpfbhd";
+        var bdtPath = $@"{modPath}/menu/hi/00_Solo.tpfbdt";
+        var texPath = $@"{modPath}/menu/deploy/projects/{projectName}/solo";
 
         if (!File.Exists(bhdPath) || !File.Exists(bdtPath))
         {
@@ -115,14 +115,14 @@ public static class TexturePacker
         }
 
         Dictionary<string, string> tpfDict = new();
-        var mapPath = $@"{texPath}\mappings.ini";
+        var mapPath = $@"{texPath}/mappings.ini";
 
         if (File.Exists(mapPath))
         {
             tpfDict = File.ReadLines(mapPath).ToDictionary(
-                x => $@"{texPath}\{x.Split("|")[0]}.tpf.dcx",
+                x => $@"{texPath}/{x.Split("|")[0]}.tpf.dcx",
                 x =>
-                    $"{texPath}\\{x.Split("|")[1]}.tpf.dcx");
+                    $"{texPath}/{x.Split("|")[1]}.tpf.dcx");
         }
 
         foreach (var file in tpfFiles)
@@ -211,9 +211,9 @@ public static class TexturePacker
 
     public static Message PackMap(string modPath, string projectName)
     {
-        var bhdPath = $@"{modPath}\menu\71_maptile.tpfbhd";
-        var bdtPath = $@"{modPath}\menu\71_maptile.tpfbdt";
-        var texPath = $@"{modPath}\menu\deploy\projects\{projectName}\map";
+        var bhdPath = $@"{modPath}/menu/71_maptile.tpfbhd";
+        var bdtPath = $@"{modPath}/menu/71_maptile.tpfbdt";
+        var texPath = $@"{modPath}/menu/deploy/projects/{projectName}/map";
 
         if (!File.Exists(bhdPath) || !File.Exists(bdtPath))
         {
@@ -233,14 +233,14 @@ public static class TexturePacker
         }
 
         Dictionary<string, string> tpfDict = new();
-        var mapPath = $@"{texPath}\mappings.ini";
+        var mapPath = $@"{texPath}/mappings.ini";
 
         if (File.Exists(mapPath))
         {
             tpfDict = File.ReadLines(mapPath).ToDictionary(
-                x => $@"{texPath}\{x.Split("|")[0]}.tpf.dcx",
+                x => $@"{texPath}/{x.Split("|")[0]}.tpf.dcx",
                 x =>
-                    $"{texPath}\\{x.Split("|")[1]}.tpf.dcx");
+                    $"{texPath}/{x.Split("|")[1]}.tpf.dcx");
         }
 
         foreach (var file in tpfFiles)
@@ -329,8 +329,8 @@ public static class TexturePacker
 
     public static Message PackCommon(string modPath, string projectName)
     {
-        var dcxPath = $@"{modPath}\menu\hi\01_common.tpf.dcx";
-        var texPath = $@"{modPath}\menu\deploy\projects\{projectName}\common";
+        var dcxPath = $@"{modPath}/menu/hi/01_common.tpf.dcx";
+        var texPath = $@"{modPath}/menu/deploy/projects/{projectName}/common";
 
         if (!File.Exists(dcxPath))
         {
@@ -350,14 +350,14 @@ public static class TexturePacker
         }
 
         Dictionary<string, string> tpfDict = new();
-        var mapPath = $@"{texPath}\mappings.ini";
+        var mapPath = $@"{texPath}/mappings.ini";
 
         if (File.Exists(mapPath))
         {
             tpfDict = File.ReadLines(mapPath).ToDictionary(
-                x => $@"{texPath}\{x.Split("|")[0]}.tpf.dcx",
+                x => $@"{texPath}/{x.Split("|")[0]}.tpf.dcx",
                 x =>
-                    $"{texPath}\\{x.Split("|")[1]}.tpf.dcx");
+                    $"{texPath}/{x.Split("|")[1]}.tpf.dcx");
         }
 
         foreach (var file in tpfFiles)
@@ -414,8 +414,8 @@ public static class TexturePacker
 
     public static Message PackLayout(string modPath, string projectName)
     {
-        var dcxPath = $@"{modPath}\menu\hi\01_common.sblytbnd.dcx";
-        var layoutPath = $@"{modPath}\menu\deploy\projects\{projectName}\layout";
+        var dcxPath = $@"{modPath}/menu/hi/01_common.sblytbnd.dcx";
+        var layoutPath = $@"{modPath}/menu/deploy/projects/{projectName}/layout";
 
         if (!File.Exists(dcxPath))
         {
