@@ -122,6 +122,7 @@ public class JobTests : IDisposable
             Assert.Equal(Dds(2), copy.Bytes);
         }
 
+        Assert.Equal("DCX\0"u8.ToArray(), File.ReadAllBytes($"{mod}/menu/hi/01_common.tpf.dcx")[..4]);
         var textures = SoulsFile<TPF>.Read($"{mod}/menu/hi/01_common.tpf.dcx").Textures;
         Assert.Equal(new[] { "fresh", "shared" }, textures.Select(x => x.Name).Order());
         Assert.Equal(Dds(1), textures.Single(x => x.Name == "shared").Bytes);
