@@ -19,13 +19,12 @@ namespace Gideon
             {
                 string[] normalTypes = new[] { "solo", "common", "layout", "map" };
 
-                string info_path = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../..");
-                string exe_path = AppDomain.CurrentDomain.BaseDirectory + "/Gideon.ini";
+                string modPath = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../..");
+                string iniPath = AppDomain.CurrentDomain.BaseDirectory + "/Gideon.ini";
 
-                if (Directory.Exists(info_path) && File.Exists(exe_path))
+                if (Directory.Exists(modPath) && File.Exists(iniPath))
                 {
                     var argList = args.ToList();
-                    var exe_list = File.ReadAllLines(exe_path);
 
                     string longFormat = null;
                     string proposedLongFormat = null;
@@ -41,7 +40,7 @@ namespace Gideon
 
                     if (args.Contains("--user"))
                     {
-                        if (string.IsNullOrWhiteSpace(longFormat) || !longFormat.All(char.IsAscii) || !Directory.Exists(info_path + "/menu/deploy/projects/" + longFormat))
+                        if (string.IsNullOrWhiteSpace(longFormat) || !longFormat.All(char.IsAscii) || !Directory.Exists(modPath + "/menu/deploy/projects/" + longFormat))
                         {
                             UserInput.PrintLogo();
                             UserInput.Print("Gideon was not supplied with a correct project name to start as a deployed instance." +
@@ -52,7 +51,7 @@ namespace Gideon
                         }
 
                         proposedLongFormat = longFormat;
-                        var secondProject_path = info_path + "/menu/deploy/projects/" + longFormat;
+                        var secondProject_path = modPath + "/menu/deploy/projects/" + longFormat;
                         if (!File.Exists(secondProject_path + "/project.ini"))
                         {
                             UserInput.PrintLogo();
@@ -71,7 +70,7 @@ namespace Gideon
                         }
 
                         UserInput.PrintLogo(proposedLongFormat, "Now setting up...");
-                        UserInput.UserMode(info_path, longFormat, proposedLongFormat, projectInfo);
+                        UserInput.UserMode(modPath, longFormat, proposedLongFormat, projectInfo);
                         Thread.Sleep(2000);
                         return;
                     }
@@ -91,7 +90,7 @@ namespace Gideon
                         while (string.IsNullOrWhiteSpace(longFormat))
                         {
                             var projectName = PromptPlus.Input("Project name").Run().Value;
-                            if (!string.IsNullOrWhiteSpace(projectName) && projectName.All(char.IsAscii) && Directory.Exists(info_path + "/menu/deploy/projects/" + projectName))
+                            if (!string.IsNullOrWhiteSpace(projectName) && projectName.All(char.IsAscii) && Directory.Exists(modPath + "/menu/deploy/projects/" + projectName))
                             {
                                 longFormat = projectName;
                                 break;
@@ -111,7 +110,7 @@ namespace Gideon
                     }
 
                     proposedLongFormat = longFormat;
-                    var project_path = info_path + "/menu/deploy/projects/" + longFormat;
+                    var project_path = modPath + "/menu/deploy/projects/" + longFormat;
                     if (!File.Exists(project_path + "/project.ini"))
                     {
                         UserInput.PrintLogo();
@@ -156,7 +155,7 @@ namespace Gideon
                         map_lbl = argList[argList.IndexOf("--map") + 1];
                     }
 
-                    Deployment.UpdateDeployment(info_path, longFormat, proposedLongFormat, solo_s, common_s, layout_s, map_s, solo_lbl, common_lbl, layout_lbl, map_lbl);
+                    Deployment.UpdateDeployment(modPath, longFormat, proposedLongFormat, solo_s, common_s, layout_s, map_s, solo_lbl, common_lbl, layout_lbl, map_lbl);
                     UserInput.Print("\r\nFinished project file update.\r\n", true);
                     Thread.Sleep(1000);
                 }
