@@ -26,8 +26,8 @@ namespace Gideon
                 {
                     var argList = args.ToList();
 
-                    string longFormat = null;
-                    string proposedLongFormat = null;
+                    string projectName = null;
+                    string displayName = null;
                     if (args.Contains("--silent"))
                     {
                         Silent = true;
@@ -35,12 +35,12 @@ namespace Gideon
 
                     if (args.Contains("--project"))
                     {
-                        longFormat = argList[argList.IndexOf("--project") + 1];
+                        projectName = argList[argList.IndexOf("--project") + 1];
                     }
 
                     if (args.Contains("--user"))
                     {
-                        if (string.IsNullOrWhiteSpace(longFormat) || !longFormat.All(char.IsAscii) || !Directory.Exists(modPath + "/menu/deploy/projects/" + longFormat))
+                        if (string.IsNullOrWhiteSpace(projectName) || !projectName.All(char.IsAscii) || !Directory.Exists(modPath + "/menu/deploy/projects/" + projectName))
                         {
                             UserInput.PrintLogo();
                             UserInput.Print("Gideon was not supplied with a correct project name to start as a deployed instance." +
@@ -50,8 +50,8 @@ namespace Gideon
                             return;
                         }
 
-                        proposedLongFormat = longFormat;
-                        var secondProject_path = modPath + "/menu/deploy/projects/" + longFormat;
+                        displayName = projectName;
+                        var secondProject_path = modPath + "/menu/deploy/projects/" + projectName;
                         if (!File.Exists(secondProject_path + "/project.ini"))
                         {
                             UserInput.PrintLogo();
@@ -65,17 +65,17 @@ namespace Gideon
 
                         if (!normalTypes.Contains(projectInfo[0]))
                         {
-                            proposedLongFormat = projectInfo[0];
+                            displayName = projectInfo[0];
                             projectInfo = projectInfo.Skip(1).ToArray();
                         }
 
-                        UserInput.PrintLogo(proposedLongFormat, "Now setting up...");
-                        UserInput.UserMode(modPath, longFormat, proposedLongFormat, projectInfo);
+                        UserInput.PrintLogo(displayName, "Now setting up...");
+                        UserInput.UserMode(modPath, projectName, displayName, projectInfo);
                         Thread.Sleep(2000);
                         return;
                     }
 
-                    if (string.IsNullOrWhiteSpace(longFormat))
+                    if (string.IsNullOrWhiteSpace(projectName))
                     {
                         UserInput.PrintLogo("Now updating...");
                         UserInput.Print("If you are not the developer of this mod, you should not be running this program directly." +
@@ -87,12 +87,12 @@ namespace Gideon
 
                         UserInput.Print("You have launched Gideon without providing a project name." +
                             "\r\nPlease enter a valid name for a currently installed project to update it.\r\n");
-                        while (string.IsNullOrWhiteSpace(longFormat))
+                        while (string.IsNullOrWhiteSpace(projectName))
                         {
-                            var projectName = PromptPlus.Input("Project name").Run().Value;
-                            if (!string.IsNullOrWhiteSpace(projectName) && projectName.All(char.IsAscii) && Directory.Exists(modPath + "/menu/deploy/projects/" + projectName))
+                            var enteredName = PromptPlus.Input("Project name").Run().Value;
+                            if (!string.IsNullOrWhiteSpace(enteredName) && enteredName.All(char.IsAscii) && Directory.Exists(modPath + "/menu/deploy/projects/" + enteredName))
                             {
-                                longFormat = projectName;
+                                projectName = enteredName;
                                 break;
                             }
 
@@ -101,16 +101,16 @@ namespace Gideon
                     }
                     else
                     {
-                        UserInput.PrintLogo(longFormat, "Now updating...");
+                        UserInput.PrintLogo(projectName, "Now updating...");
                         UserInput.Print("If you are not the developer of this mod, you should not be running this program directly." +
                             "\r\nRun the shortcut in the base folder of the mod to create your texture files." +
                             "\r\n" +
-                            "\r\nIf you are a user on Linux, run: menu\\deploy\\Gideon.exe --user --project " + longFormat + "\r\n");
+                            "\r\nIf you are a user on Linux, run: menu\\deploy\\Gideon.exe --user --project " + projectName + "\r\n");
                         Thread.Sleep(2000);
                     }
 
-                    proposedLongFormat = longFormat;
-                    var project_path = modPath + "/menu/deploy/projects/" + longFormat;
+                    displayName = projectName;
+                    var project_path = modPath + "/menu/deploy/projects/" + projectName;
                     if (!File.Exists(project_path + "/project.ini"))
                     {
                         UserInput.PrintLogo();
@@ -123,7 +123,7 @@ namespace Gideon
                     var aProjectInfo = File.ReadAllLines(project_path + "/project.ini");
                     if (!normalTypes.Contains(aProjectInfo[0]))
                     {
-                        proposedLongFormat = aProjectInfo[0];
+                        displayName = aProjectInfo[0];
                         aProjectInfo = aProjectInfo.Skip(1).ToArray();
                     }
 
@@ -155,7 +155,7 @@ namespace Gideon
                         map_lbl = argList[argList.IndexOf("--map") + 1];
                     }
 
-                    Deployment.UpdateDeployment(modPath, longFormat, proposedLongFormat, solo_s, common_s, layout_s, map_s, solo_lbl, common_lbl, layout_lbl, map_lbl);
+                    Deployment.UpdateDeployment(modPath, projectName, displayName, solo_s, common_s, layout_s, map_s, solo_lbl, common_lbl, layout_lbl, map_lbl);
                     UserInput.Print("\r\nFinished project file update.\r\n", true);
                     Thread.Sleep(1000);
                 }
