@@ -51,8 +51,8 @@ namespace Gideon
                         }
 
                         displayName = projectName;
-                        var secondProject_path = modPath + "/menu/deploy/projects/" + projectName;
-                        if (!File.Exists(secondProject_path + "/project.ini"))
+                        var userProjectPath = modPath + "/menu/deploy/projects/" + projectName;
+                        if (!File.Exists(userProjectPath + "/project.ini"))
                         {
                             UserInput.PrintLogo();
                             UserInput.Print("Gideon could not find the project settings for the supplied project name." +
@@ -61,16 +61,16 @@ namespace Gideon
                             return;
                         }
 
-                        var projectInfo = File.ReadAllLines(secondProject_path + "/project.ini");
+                        var userProjectInfo = File.ReadAllLines(userProjectPath + "/project.ini");
 
-                        if (!normalTypes.Contains(projectInfo[0]))
+                        if (!normalTypes.Contains(userProjectInfo[0]))
                         {
-                            displayName = projectInfo[0];
-                            projectInfo = projectInfo.Skip(1).ToArray();
+                            displayName = userProjectInfo[0];
+                            userProjectInfo = userProjectInfo.Skip(1).ToArray();
                         }
 
                         UserInput.PrintLogo(displayName, "Now setting up...");
-                        UserInput.UserMode(modPath, projectName, displayName, projectInfo);
+                        UserInput.UserMode(modPath, projectName, displayName, userProjectInfo);
                         Thread.Sleep(2000);
                         return;
                     }
@@ -110,8 +110,8 @@ namespace Gideon
                     }
 
                     displayName = projectName;
-                    var project_path = modPath + "/menu/deploy/projects/" + projectName;
-                    if (!File.Exists(project_path + "/project.ini"))
+                    var projectPath = modPath + "/menu/deploy/projects/" + projectName;
+                    if (!File.Exists(projectPath + "/project.ini"))
                     {
                         UserInput.PrintLogo();
                         UserInput.Print("Gideon could not find the project settings for the supplied project name." +
@@ -120,42 +120,42 @@ namespace Gideon
                         return;
                     }
 
-                    var aProjectInfo = File.ReadAllLines(project_path + "/project.ini");
-                    if (!normalTypes.Contains(aProjectInfo[0]))
+                    var projectInfo = File.ReadAllLines(projectPath + "/project.ini");
+                    if (!normalTypes.Contains(projectInfo[0]))
                     {
-                        displayName = aProjectInfo[0];
-                        aProjectInfo = aProjectInfo.Skip(1).ToArray();
+                        displayName = projectInfo[0];
+                        projectInfo = projectInfo.Skip(1).ToArray();
                     }
 
-                    bool solo_s = aProjectInfo.Contains("solo");
-                    string solo_lbl = null;
-                    if (solo_s && args.Contains("--solo"))
+                    bool hasSolo = projectInfo.Contains("solo");
+                    string soloFolder = null;
+                    if (hasSolo && args.Contains("--solo"))
                     {
-                        solo_lbl = argList[argList.IndexOf("--solo") + 1];
+                        soloFolder = argList[argList.IndexOf("--solo") + 1];
                     }
 
-                    bool common_s = aProjectInfo.Contains("common");
-                    string common_lbl = null;
-                    if (common_s && args.Contains("--common"))
+                    bool hasCommon = projectInfo.Contains("common");
+                    string commonFolder = null;
+                    if (hasCommon && args.Contains("--common"))
                     {
-                        common_lbl = argList[argList.IndexOf("--common") + 1];
+                        commonFolder = argList[argList.IndexOf("--common") + 1];
                     }
 
-                    bool layout_s = aProjectInfo.Contains("layout");
-                    string layout_lbl = null;
-                    if (layout_s && args.Contains("--layout"))
+                    bool hasLayout = projectInfo.Contains("layout");
+                    string layoutFolder = null;
+                    if (hasLayout && args.Contains("--layout"))
                     {
-                        layout_lbl = argList[argList.IndexOf("--layout") + 1];
+                        layoutFolder = argList[argList.IndexOf("--layout") + 1];
                     }
 
-                    bool map_s = aProjectInfo.Contains("map");
-                    string map_lbl = null;
-                    if (map_s && args.Contains("--map"))
+                    bool hasMap = projectInfo.Contains("map");
+                    string mapFolder = null;
+                    if (hasMap && args.Contains("--map"))
                     {
-                        map_lbl = argList[argList.IndexOf("--map") + 1];
+                        mapFolder = argList[argList.IndexOf("--map") + 1];
                     }
 
-                    Deployment.UpdateDeployment(modPath, projectName, displayName, solo_s, common_s, layout_s, map_s, solo_lbl, common_lbl, layout_lbl, map_lbl);
+                    Deployment.UpdateDeployment(modPath, projectName, displayName, hasSolo, hasCommon, hasLayout, hasMap, soloFolder, commonFolder, layoutFolder, mapFolder);
                     UserInput.Print("\r\nFinished project file update.\r\n", true);
                     Thread.Sleep(1000);
                 }
