@@ -383,11 +383,11 @@ public static class TexturePacker
                 var destName = Path.GetFileName(destPath).Split(".", 2)[0];
                 var newTexture = addedTpf.Textures[0];
                 newTexture.Name = destName;
-                var newTexInner = tpfFile.Textures.Find(file => file.Name == destName);
+                var collision = tpfFile.Textures.Find(file => file.Name == destName);
 
-                if (newTexInner != null)
+                if (collision != null)
                 {
-                    newTexInner.Bytes = newTexture.Bytes;
+                    collision.Bytes = newTexture.Bytes;
                     existingCount++;
                 }
                 else
